@@ -142,10 +142,38 @@ namespace Magic120Cell
 
         unsafe protected void KeyDown(object sender, KeyEventArgs args)
         {
+            if (args.KeyCode >= Keys.D1 && args.KeyCode <= Keys.D3)
+                m_slicemask |= 1 << (args.KeyCode - Keys.D1);
+            else if (args.KeyCode == Keys.Space)
+            {
+                STwist twist;
+                twist.sticker = Module1.PickSticker(m_renderer, m_mouseLastX, m_mouseLastY);
+                twist.direction = ShiftDown() ? -1 : 1;
+                twist.slicemask = m_slicemask;
+                // A centre sticker has no axis to turn about.
+                if (twist.sticker >= 0 && twist.sticker % 63 != 0)
+                    internalRotate(&twist);
+            }
         }
 
         unsafe protected void KeyUp(object sender, KeyEventArgs args)
         {
+            if (args.KeyCode >= Keys.D1 && args.KeyCode <= Keys.D3)
+                m_slicemask &= ~(1 << (args.KeyCode - Keys.D1));
+        }
+
+        protected void FrameLoad(object sender, EventArgs e)
+        {
+            m_animating = true;
+            m_timer.Enabled = true;
+        }
+
+        // The right button or Ctrl turns the view in 4D, against w instead of z.
+        unsafe protected void PerformDrag(int x, int y, System.Windows.Forms.MouseButtons button)
+        {
+            int axis = (button == System.Windows.Forms.MouseButtons.Right || CtrlDown()) ? 3 : 2;
+            Module1.RotateView(m_renderer, 0, axis, (x - m_mouseLastX) / 100.0);
+            Module1.RotateView(m_renderer, 1, axis, (m_mouseLastY - y) / 100.0);
         }
 
         protected void StartDrag()
