@@ -332,6 +332,8 @@ namespace Magic120Cell
                 if (iContainer != null)
                     iContainer.Dispose();
             }
+            Module1.delete(m_renderer);
+            m_renderer = null;
         }
 
         public void Dispose()
