@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 namespace Magic120Cell
 {
@@ -188,7 +187,7 @@ namespace Magic120Cell
             m_dragging = false;
         }
 
-        protected void Redraw([MarshalAs(UnmanagedType.U1)] bool force)
+        protected void Redraw(bool force)
         {
             // force repaints even while redraw is disabled.
             if (force || m_enableRedraw)
@@ -214,13 +213,11 @@ namespace Magic120Cell
             g.ReleaseHdc(hdc);
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         protected static bool ShiftDown()
         {
             return (Control.ModifierKeys & Keys.Shift) == Keys.Shift;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         protected static bool CtrlDown()
         {
             return (Control.ModifierKeys & Keys.Control) == Keys.Control;
@@ -298,12 +295,10 @@ namespace Magic120Cell
 
         public virtual bool EnableRedraw
         {
-            [return: MarshalAs(UnmanagedType.U1)]
-            get
+                get
             {
                 return m_enableRedraw;
             }
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                 m_enableRedraw = value;
@@ -324,7 +319,7 @@ namespace Magic120Cell
             m_timer.Enabled = true;
         }
 
-        unsafe protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        unsafe protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
