@@ -229,20 +229,10 @@ namespace Magic120Cell
             {
                 case CubeParameter.CP_DistFactor:
                     {
-                        uint exponent = 2;
-                        double power = 1.0;
-                        // Squares value / 25 by repeated squaring with exponent 2, then adds 3.
+                        // Squares value / 25, then adds 3.
                         // For example, value 50 gives 2 * 2 + 3 = 7.0, and value 0 gives 3.0.
-                        for (double x = value / 25.0; ; )
-                        {
-                            if ((exponent & 1) != 0)
-                                power *= x;
-                            exponent >>= 1;
-                            if (exponent == 0)
-                                break;
-                            x *= x;
-                        }
-                        ((CMagic120Cell*)m_renderer)->dists[0] = power + 3.0;
+                        double x = value / 25.0;
+                        ((CMagic120Cell*)m_renderer)->dists[0] = x * x + 3.0;
                     }
                     break;
                 case CubeParameter.CP_DistFactor4:
