@@ -47,14 +47,12 @@ namespace Magic120Cell
         unsafe public void Run()
         {
             m_frame = new MainFrame(this);
-            System.ComponentModel.IContainer iContainer = new System.ComponentModel.Container();
-            m_components = iContainer;
+            m_components = new System.ComponentModel.Container();
             // The timer is owned by the container, so disposing m_components also disposes the
             // timer.
-            Timer timer = new Timer(iContainer);
-            m_timer = timer;
+            m_timer = new Timer(m_components);
             // A 20 ms interval gives about 50 animation ticks per second.
-            timer.Interval = 20;
+            m_timer.Interval = 20;
             m_timer.Tick += new EventHandler(TimerTick);
             m_frame.Load += new EventHandler(FrameLoad);
             m_frame.DrawSurface.Paint += new PaintEventHandler(Paint);
@@ -248,23 +246,14 @@ namespace Magic120Cell
                     ((CMagic120Cell*)m_renderer)->colours_ring = value;
                     break;
                 case CubeParameter.CP_ShowDiagnostic:
-                    {
-                        // Only exactly 1 turns the option on. Any other value turns it off.
-                        bool b = (1 == value);
-                        ((CMagic120Cell*)m_renderer)->diagnostic = b;
-                    }
+                    // Only exactly 1 turns the option on. Any other value turns it off.
+                    ((CMagic120Cell*)m_renderer)->diagnostic = value == 1;
                     break;
                 case CubeParameter.CP_ShowOuterFace:
-                    {
-                        bool b = (1 == value);
-                        ((CMagic120Cell*)m_renderer)->flag2 = b;
-                    }
+                    ((CMagic120Cell*)m_renderer)->flag2 = value == 1;
                     break;
                 case CubeParameter.CP_AutoRotate:
-                    {
-                        bool b = (1 == value);
-                        ((CMagic120Cell*)m_renderer)->autorotate = b;
-                    }
+                    ((CMagic120Cell*)m_renderer)->autorotate = value == 1;
                     break;
             }
             // Repaints after every call, including for parameters not handled above.
