@@ -250,7 +250,7 @@ namespace Magic120Cell
                     ((CMagic120Cell*)m_renderer)->diagnostic = value == 1;
                     break;
                 case CubeParameter.CP_ShowOuterFace:
-                    ((CMagic120Cell*)m_renderer)->flag2 = value == 1;
+                    ((CMagic120Cell*)m_renderer)->showOuterFace = value == 1;
                     break;
                 case CubeParameter.CP_AutoRotate:
                     ((CMagic120Cell*)m_renderer)->autorotate = value == 1;

@@ -29,7 +29,7 @@ namespace Magic120Cell
         public fixed double dists[3];
         public double animspeed;
         public int colours_ring;
-        public bool diagnostic, flag2, autorotate;
+        public bool diagnostic, showOuterFace, autorotate;
         public bool twisting;
         public STwist twist;
         public double progress;
@@ -265,7 +265,7 @@ namespace Magic120Cell
                     q[k / 4] += r->view[k] * x[k % 4];
                 // The cell nearest the 4D eye encloses all the others.
                 if (i % 63 == 0)
-                    hide = !m->flag2 && q[3] > 0.9;
+                    hide = !m->showOuterFace && q[3] > 0.9;
                 double s = m->dists[1] / (m->dists[1] - q[3]), t = s * m->dists[0] / (m->dists[0] - s * q[2]);
                 if (hide || t <= 0)
                     continue;

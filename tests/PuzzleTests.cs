@@ -37,17 +37,17 @@ public unsafe class PuzzleTests
     }
 
     [Fact]
-    public void OuterCellIsDrawnOnlyWithFlag2()
+    public void OuterCellIsDrawnOnlyWithShowOuterFace()
     {
         CMagic120Cell* m = NewCube();
         // The view starts as the identity, so the cell nearest the 4D eye has w near 1.
         int near = Enumerable.Range(0, 120).Single(c => Module1.s_pos[c * 63][3] > 0.9);
-        foreach (bool flag2 in new[] { false, true })
+        foreach (bool showOuterFace in new[] { false, true })
         {
-            m->flag2 = flag2;
+            m->showOuterFace = showOuterFace;
             Module1.RenderScene((CRenderer*)m, 400, 400);
-            Assert.Equal(flag2 ? Module1.Slots : Module1.Slots - 63, m->drawn);
-            Assert.Equal(flag2, Enumerable.Range(0, m->drawn).Any(k => m->order[k] / 63 == near));
+            Assert.Equal(showOuterFace ? Module1.Slots : Module1.Slots - 63, m->drawn);
+            Assert.Equal(showOuterFace, Enumerable.Range(0, m->drawn).Any(k => m->order[k] / 63 == near));
         }
     }
 
