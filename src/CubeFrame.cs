@@ -274,7 +274,7 @@ namespace Magic120Cell
 
         public virtual bool EnableRedraw
         {
-                get
+            get
             {
                 return m_enableRedraw;
             }
